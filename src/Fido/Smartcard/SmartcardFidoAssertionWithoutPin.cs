@@ -1,0 +1,63 @@
+using PCSC;
+using System;
+using System.Linq;
+using static TelveTec.Fido.Smartcard.SmartcardAssertionTaskManager;
+using static TelveTec.Fido.Smartcard.SmartcardFidoAssertion;
+
+namespace TelveTec.Fido.Smartcard
+{
+    /// <summary>
+    /// Runs a getAssertion that asks only for user presence, with no PIN or user verification.
+    /// </summary>
+    internal class SmartcardFidoAssertionWithoutPin
+    {
+        public static AssertionResult Run(string readerName, AssertionParams assertionParams)
+        {
+
+            // Every failure, including connection and CBOR errors, becomes an exception result,
+            // and nothing is thrown to the caller.
+            try
+            {
+                using (var ctx = ContextFactory.Instance.Establish(SCardScope.System))
+                {
+                    using (var reader = ctx.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any))
+                    {
+                        SmartcardIso7816_4.ActivateFido2Applet(reader);
+
+                        var clientDataHash = SmartcardFidoPinProtocol.Sha256(assertionParams.ClientData);
+
+                        // The options carry only up; with no uv and no pinUvAuthParam the key
+                        // checks presence alone.
+                        var getAssertionCommandParams = PeterO.Cbor.CBORObject.NewMap()
+                            .Add(1, assertionParams.Rpid)
+                            .Add(2, clientDataHash)
+                            .Add(3, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
+                            .Add(5, PeterO.Cbor.CBORObject.NewMap().Add("up", true));
+                        var getAssertionApdu = new byte[] { 0x02 }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
+
+
+                        var (getAssertionSuccess, getAssertionResponse) = reader.RunCTAP2Command(getAssertionApdu);
+                        if (!getAssertionSuccess)
+                        {
+                            // The first byte of a failed response is the CTAP status code.
+                            return AssertionErrorResult.With(getAssertionResponse[0]);
+                        }
+
+                        var getAssertionResponseCbor = PeterO.Cbor.CBORObject.DecodeFromBytes(getAssertionResponse);
+                        var handle = getAssertionResponseCbor[1].ToJSONString();
+                        // authenticatorData (key 2) and the signature (key 3) are what the caller
+                        // receives.
+                        var data = getAssertionResponseCbor[2].GetByteString();
+                        var signatiure = getAssertionResponseCbor[3].GetByteString();
+
+                        return AssertionSuccessResult.With(data, signatiure);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                return AssertionExceptionResult.With(e);
+            }
+        }
+    }
+}
