@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using LoginTC.Util.Logger;
-using LoginTC.Util;
+using AlvoNex.Util.Logger;
+using AlvoNex.Util;
 using System;
 
 namespace TelveTec

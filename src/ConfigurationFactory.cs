@@ -1,5 +1,5 @@
-using LoginTC.Util.Logger;
-using LoginTC.Util;
+using AlvoNex.Util.Logger;
+using AlvoNex.Util;
 using System;
 using System.Security.Cryptography;
 using System.Collections.Generic;

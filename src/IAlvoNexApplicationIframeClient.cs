@@ -1,5 +1,3 @@
-using TelveTec.Dto;
-
 namespace TelveTec
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using TelveTec.Util;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

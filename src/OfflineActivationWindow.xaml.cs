@@ -61,7 +61,7 @@ namespace TelveTec
                     {
                         // Save the public key so we can use it next time the user is offline
 
-                        TelveTec.User.UserOfflinePolicy userOfflinePolicy = UserDirectory.GetOfflinePolicy(offlineActivationWindow.sid);
+                        UserOfflinePolicy userOfflinePolicy = UserDirectory.GetOfflinePolicy(offlineActivationWindow.sid);
 
                         // Stores the key on every saved offline token whose Id matches. The policy
                         // is written back even when none matched.
@@ -151,7 +151,7 @@ namespace TelveTec
             /// <param name="locale">ISO 639-1 code</param>
             public void SetLocale(String locale)
             {
-                TelveTec.User.UserData userData = UserDirectory.GetUserData(offlineActivationWindow.sid);
+                UserData userData = UserDirectory.GetUserData(offlineActivationWindow.sid);
 
                 // locale must match a neutral culture's two-letter code, ignoring case. First
                 // throws when none does, and that happens before anything is saved.
@@ -220,7 +220,7 @@ namespace TelveTec
         {
             // Check if there are any locale overrides
 
-            TelveTec.User.UserData userData = TelveTec.User.UserDirectory.GetUserData(this.sid);
+            UserData userData = UserDirectory.GetUserData(this.sid);
 
             if (userData != null)
             {
@@ -234,7 +234,7 @@ namespace TelveTec
 
             // Load Liquid as template engine, and extend it with i18n resources
 
-            Template template = Template.Parse(Properties.Resources.offlineActivation);
+            Template template = DotLiquid.Template.Parse(Properties.Resources.offlineActivation);
 
             Dictionary<string, Object> data = new Dictionary<string, Object>();
 

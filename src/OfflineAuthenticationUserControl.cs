@@ -21,6 +21,7 @@ using Org.BouncyCastle.Utilities.Encoders;
 using Totp = OtpNet.Totp;
 using System.Windows;
 using AlvoNex.Util;
+using AlvoNex.Util.Logger;
 using System.Windows.Media;
 
 
@@ -587,24 +588,24 @@ namespace TelveTec
                 // below use the chosen language.
                 var culture = CultureInfo.GetCultureInfoByIetfLanguageTag(userData.Locale);
                 CultureInfo.CurrentCulture = culture;
-                Resources.Culture = culture;
+                Properties.Resources.Culture = culture;
             }
 
-            var template = Template.Parse(Resources.offlineIframe);
+            var template = DotLiquid.Template.Parse(Properties.Resources.offlineIframe);
 
             var renderingVariables = new Dictionary<string, object>();
 
-            renderingVariables["ASSET_EXT_CSS"] = Resources.offlineIframeExtCss;
+            renderingVariables["ASSET_EXT_CSS"] = Properties.Resources.offlineIframeExtCss;
             renderingVariables["ASSET_EXT_JS_B64"] =
-                System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Resources.offlineIframeExtJs));
+                System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Properties.Resources.offlineIframeExtJs));
             renderingVariables["ASSET_IMG_LOGO_B64"] =
-                System.Convert.ToBase64String(Resources.offlineIframeLogo_png);
+                System.Convert.ToBase64String(Properties.Resources.offlineIframeLogo_png);
             renderingVariables["ASSET_IMG_SPINNER_B64"] =
-                System.Convert.ToBase64String(Resources.offlineIframeSpinner_gif);
+                System.Convert.ToBase64String(Properties.Resources.offlineIframeSpinner_gif);
             renderingVariables["ASSET_IMG_ICON_DANGER_B64"] =
-                System.Convert.ToBase64String(Resources.offlineIframeDanger_png);
-            renderingVariables["ASSET_FONT_OPEN_SANS_NORMAL_B64"] = System.Convert.ToBase64String(Resources.OpenSansNormal);
-            var rs = Resources.ResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
+                System.Convert.ToBase64String(Properties.Resources.offlineIframeDanger_png);
+            renderingVariables["ASSET_FONT_OPEN_SANS_NORMAL_B64"] = System.Convert.ToBase64String(Properties.Resources.OpenSansNormal);
+            var rs = Properties.Resources.ResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
             // Every resource string whose key starts with I18N_OFFLINE_IFRAME is handed to the
             // template under the same key.
             foreach (System.Collections.DictionaryEntry e in rs)
@@ -616,7 +617,7 @@ namespace TelveTec
             }
             var offlineAuthenticationDaysRemaining = _params.OfflinePolicy?.GetOfflineAuthenticationDaysRemaining(now);
             string offlineAuthenticationExpirationWarning =
-                _params.OfflinePolicy?.GetOfflineAuthenticationExpirationDateTime(now, Resources.I18N_OFFLINE_IFRAME_OFFLINE_AUTHENTICATION_EXPIRATION_WARNING);
+                _params.OfflinePolicy?.GetOfflineAuthenticationExpirationDateTime(now, Properties.Resources.I18N_OFFLINE_IFRAME_OFFLINE_AUTHENTICATION_EXPIRATION_WARNING);
             // The machine name and configured machine id joined by a hyphen.
             renderingVariables["VAR_MACHINE_IDENTIFIER"] = $"{Environment.MachineName}-{_params.Context.Configuration.MachineId}";
             renderingVariables["VAR_LOCALE"] = CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToLowerInvariant();
@@ -681,7 +682,7 @@ namespace TelveTec
                 
                 UserDirectory.SetData(_params.Context.Sid, userData);
                 
-                _params.Context.Logger.Log("User " + _params.Username + " was authenticated offline", Logger.SeverityLevel.Information);
+                _params.Context.Logger.Log("User " + _params.Username + " was authenticated offline", SeverityLevel.Information);
 
             }
             

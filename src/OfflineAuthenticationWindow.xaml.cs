@@ -83,10 +83,10 @@ namespace TelveTec
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             this.webBrowserHostUIHandler = new WebBrowserHostUIHandler(this.webBrowser);
             this.webBrowserHostUIHandler.IsWebBrowserContextMenuEnabled = false;
-            this.webBrowserHostUIHandler.Flags |= (TelveTec.Utils.HostUIFlags.DPI_AWARE);
-            this.webBrowserHostUIHandler.Flags |= (TelveTec.Utils.HostUIFlags.ENABLE_INPLACE_NAVIGATION);
-            this.webBrowserHostUIHandler.Flags |= (TelveTec.Utils.HostUIFlags.DIALOG);
-            this.webBrowserHostUIHandler.Flags |= (TelveTec.Utils.HostUIFlags.USE_WINDOWLESS_SELECTCONTROL);
+            this.webBrowserHostUIHandler.Flags |= (HostUIFlags.DPI_AWARE);
+            this.webBrowserHostUIHandler.Flags |= (HostUIFlags.ENABLE_INPLACE_NAVIGATION);
+            this.webBrowserHostUIHandler.Flags |= (HostUIFlags.DIALOG);
+            this.webBrowserHostUIHandler.Flags |= (HostUIFlags.USE_WINDOWLESS_SELECTCONTROL);
 
             this.webBrowser.AllowDrop = false;
             this.webBrowser.Visibility = Visibility.Visible;
@@ -170,7 +170,7 @@ namespace TelveTec
                     // check re-reads the policy from UserDirectory instead of using this instance.
                     offlinePolicy.PasscodeGridChallenge = new UserOfflinePolicy.GridChallenge()
                     {
-                        Challenge = GenerateChallenge().ToEncodedString(),
+                        Challenge = AuthenticationHelper.GenerateChallenge().ToEncodedString(),
                         TsExpired = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + (long)PasscodeGridChallenge.LIFESPAN.TotalMilliseconds
                     };
 
@@ -192,7 +192,7 @@ namespace TelveTec
                 Properties.Resources.Culture = culture;
             }
 
-            Template template = Template.Parse(Properties.Resources.offlineIframe);
+            Template template = DotLiquid.Template.Parse(Properties.Resources.offlineIframe);
             IDictionary<string, object> contextVariables = new Dictionary<string, object>();
             contextVariables.Add("ASSET_EXT_CSS", Properties.Resources.offlineIframeExtCss);
             // The script is embedded as base64 so its quotes and markup need no escaping in the
@@ -249,35 +249,6 @@ namespace TelveTec
             // Stops the timer so it cannot try to close the window again after it has closed.
             windowTimeoutTimer.Stop();
             windowTimeoutTimer.Close();
-        }
-
-        private static PasscodeGridChallenge GenerateChallenge()
-        {
-            List<string> alphanumericCoordinates = new List<string>();
-            while (alphanumericCoordinates.Count < 3)
-            {
-                // Next(25) yields 0 to 24, so coordinates come from the first 25 grid cells. The
-                // loop keeps drawing until it has three distinct ones.
-                string alphanumericCoordinate = PasscodeGridGrid.AlphanumericCoordinateForIndex(GetSecureRandom().Next(25));
-                if (!alphanumericCoordinates.Contains(alphanumericCoordinate))
-                {
-                    alphanumericCoordinates.Add(alphanumericCoordinate);
-                }
-            }
-
-            return new PasscodeGridChallenge(alphanumericCoordinates);
-        }
-
-        private static Org.BouncyCastle.Security.SecureRandom GetSecureRandom()
-        {
-            RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-            // Each generator gets a fresh 32-byte seed from the operating system's cryptographic
-            // RNG.
-            byte[] seed = new byte[32];
-            rng.GetBytes(seed);
-            Org.BouncyCastle.Security.SecureRandom secureRandom = new Org.BouncyCastle.Security.SecureRandom();
-            secureRandom.SetSeed(seed);
-            return secureRandom;
         }
 
         private void webBrowser_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -701,7 +672,7 @@ namespace TelveTec
                 int correctResponses = 0;
 
                 // for each coordinate check against grid
-                for (int i = 0; i < PasscodeGridChallenge.COORDINATE_COUNT; ++i)
+                for (int i = 0; i < PasscodeGridChallenge.NUM_CHALLENGE_COORDINATES; ++i)
                 {
                     // A challenge coordinate that is missing from the grid throws
                     // KeyNotFoundException instead of returning false.
@@ -713,7 +684,7 @@ namespace TelveTec
                     correctResponses += currentResponseCorrect;
                 }
 
-                return correctResponses == PasscodeGridChallenge.COORDINATE_COUNT;
+                return correctResponses == PasscodeGridChallenge.NUM_CHALLENGE_COORDINATES;
             }
 
             public void SetLocale(string locale)

@@ -1,5 +1,5 @@
 using DotLiquid;
-using LoginTC.Util.Logger;
+using AlvoNex.Util.Logger;
 using TelveTec.Properties;
 using TelveTec.User;
 using TelveTec.Utils;
@@ -112,7 +112,7 @@ namespace TelveTec
         /// </summary>
         private string BuildApiHostsJson(List<string> apiHosts)
         {
-            string preferred = LoginTCClient.PreferredApiHost;
+            string preferred = AlvoNexClient.PreferredApiHost;
             var ordered = (preferred != null && apiHosts.Contains(preferred))
                 ? Enumerable.Concat(new[] { preferred }, apiHosts.Where(h => h != preferred))
                 : (IEnumerable<string>)apiHosts;
@@ -145,7 +145,7 @@ namespace TelveTec
                 // with the deletion uses it. It is saved only if the deletion succeeds.
                 userData.RememberedDevicesOnlineSalt = Utils.Random.RandomSalt();
 
-                LoginTCApplicationClient.DeleteTransactionResponse deleteTransactionResponse = AuthenticationHelper.DeleteTransaction(
+                AlvoNexApplicationClient.DeleteTransactionResponse deleteTransactionResponse = AuthenticationHelper.DeleteTransaction(
                                     @params.Context.Configuration,
                                     @params.LogintcApplicationClient,
                                     @params.CreateTransactionResponse,
@@ -226,7 +226,7 @@ namespace TelveTec
             {
                 context.Logger.Log("Iframe loaded successfully from host " + host, SeverityLevel.Information);
                 // The next page load and the security-key origin use this host.
-                LoginTCClient.PreferredApiHost = host;
+                AlvoNexClient.PreferredApiHost = host;
             }
 
             public void LoginOffline()
@@ -296,8 +296,8 @@ namespace TelveTec
         {
             public MainWindow MainWindow { get; set; }
             public OnlineAuthenticationContext Context { get; set; }
-            public LoginTCApplicationClient LogintcApplicationClient { get; set; }
-            public LoginTCApplicationClient.CreateTransactionResponse CreateTransactionResponse { get; set; }
+            public AlvoNexApplicationClient LogintcApplicationClient { get; set; }
+            public AlvoNexApplicationClient.CreateTransactionResponse CreateTransactionResponse { get; set; }
             public string Username { get; set; }
             public bool ShouldCreateRememberedDeviceSession { get; set; }
             public bool IsRemote { get; set; }

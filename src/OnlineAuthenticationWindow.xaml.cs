@@ -14,7 +14,6 @@ using AlvoNex.Util.Logger;
 using System.Linq;
 using System.Collections.Generic;
 using ZXing;
-using TelveTec.Transport.Fido2;
 
 namespace TelveTec
 {
@@ -105,7 +104,7 @@ namespace TelveTec
             }
 
             // retrieve raw HTML content from binary resources
-            Template iframeTemplate = Template.Parse(Properties.Resources.iframe);
+            Template iframeTemplate = DotLiquid.Template.Parse(Properties.Resources.iframe);
             Dictionary<String, Object> locals = new Dictionary<String, Object>();
             AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
             // The page gets VAR_U2F "true" only for logon and workstation unlock.
@@ -123,7 +122,7 @@ namespace TelveTec
                 locals.Add("VAR_AUTO_PUSH", (userData == null ? "false" : (userData.AutoPush ? "true" : "false")));
             }     
             locals.Add("VAR_REQUEST_TOKEN", context.RequestToken);
-            locals.Add("VAR_API_HOST", this.configuration.ApiHost);
+            locals.Add("VAR_API_HOST", string.Join(",", this.configuration.ApiHosts));
             locals.Add("VAR_APPLICATION_ID", this.configuration.ApplicationId);
             locals.Add("VAR_SOURCE", assemblyName.Name);
             locals.Add("VAR_VERSION", assemblyName.Version.ToString());

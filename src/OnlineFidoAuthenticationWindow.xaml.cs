@@ -12,7 +12,7 @@ namespace TelveTec
 
         private string u2fTokenId;
 
-        private ILoginTCApplicationIframeClient iframeClient;
+        private IAlvoNexApplicationIframeClient iframeClient;
 
         private CreateU2FAuthenticationResponse createU2FAuthenticationResponse;
 
@@ -32,11 +32,11 @@ namespace TelveTec
             // included, picks the manager client.
             if ("managed".Equals(apiType, StringComparison.OrdinalIgnoreCase))
             {
-                this.iframeClient = new LoginTCApplicationManagedIframeClient(context.Configuration.ApiHosts, context.Configuration.ApplicationId, context.RequestToken, context.Logger);
+                this.iframeClient = new AlvoNexApplicationManagedIframeClient(context.Configuration.ApiHosts, context.Configuration.ApplicationId, context.RequestToken, context.Logger);
             }
             else
             {
-                this.iframeClient = new LoginTCApplicationManagerIframeClient(context.Configuration.ApiHosts, context.Configuration.ApplicationId, context.RequestToken, context.Logger);
+                this.iframeClient = new AlvoNexApplicationManagerIframeClient(context.Configuration.ApiHosts, context.Configuration.ApplicationId, context.RequestToken, context.Logger);
             }
             this.createU2FAuthenticationResponse = null;
         }
@@ -49,13 +49,13 @@ namespace TelveTec
             string rpId = this.createU2FAuthenticationResponse.request.publicKeyCredentialRequestOptions.rpId;
             // The origin in the client data below uses the same preferred host that the relying
             // party id is checked against.
-            ValidateRpId(rpId, LoginTCClient.PreferredApiHost);
+            ValidateRpId(rpId, AlvoNexClient.PreferredApiHost);
             string challenge = this.createU2FAuthenticationResponse.request.publicKeyCredentialRequestOptions.challenge;
             // Only the first allowed credential is used. An empty list throws here.
             byte[] credentialId = Base64URLEncoder.DecodeBytes(this.createU2FAuthenticationResponse.request.publicKeyCredentialRequestOptions.allowCredentials[0].id);
             // Kept as a field so the exact bytes given to the authenticator are the ones sent,
             // base64url-encoded, to the finish call.
-            this.clientDataJSON = "{\"type\":\"webauthn.get\",\"challenge\":\"" + challenge + "\",\"origin\":\"https://" + LoginTCClient.PreferredApiHost + "\"}";
+            this.clientDataJSON = "{\"type\":\"webauthn.get\",\"challenge\":\"" + challenge + "\",\"origin\":\"https://" + AlvoNexClient.PreferredApiHost + "\"}";
             return new FidoAssertionChallenge
             {
                 CredentialId = credentialId,
@@ -64,9 +64,9 @@ namespace TelveTec
             };
         }
 
-        protected override void HandleFidoAssertionResult(TelveTec.Fido.FidoAssertionResult fidoAssertionResult)
+        protected override void HandleFidoAssertionResult(FidoAssertionResult fidoAssertionResult)
         {
-            if (fidoAssertionResult.Status == TelveTec.Fido.FidoAssertionStatus.Ok)
+            if (fidoAssertionResult.Status == FidoAssertionResultStatus.Success)
             {
                 FinishU2FAuthenticationData finishU2FAuthenticationData = new FinishU2FAuthenticationData();
                 finishU2FAuthenticationData.requestId = this.createU2FAuthenticationResponse.requestId;

@@ -71,7 +71,7 @@ namespace TelveTec.Fido
         /// Needs an open device; fidoDevice is null before InitializeDevice and after
         /// DestroyDevice.
         /// </summary>
-        public void GetAssert(Fido2Net.FidoAssertion fidoAssertion, string pin)
+        public void GetAssert(Fido2Net.FidoAssertion fidoAssertion, string pin = null)
         {
             fidoDevice.GetAssert(fidoAssertion, pin);
         }

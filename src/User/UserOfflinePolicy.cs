@@ -1,5 +1,5 @@
-using LoginTC.Util.Logger;
-using LoginTCApplicationClient;
+using AlvoNex.Util.Logger;
+using static TelveTec.AlvoNexApplicationClient;
 using TelveTec.User;
 using Newtonsoft.Json;
 using System;

@@ -1,5 +1,5 @@
 using System.Windows;
-using AlvoNexUtil;
+using AlvoNex.Util;
 
 namespace TelveTec.User {
     public class UserSettings {

@@ -1,4 +1,4 @@
-using LoginTC.Util.Logger;
+using AlvoNex.Util.Logger;
 using System;
 using System.Runtime.InteropServices;
 using static TelveTec.Utils.ProxyHelper;

@@ -1,4 +1,4 @@
-using LoginTC.Util.Logger;
+using AlvoNex.Util.Logger;
 using Org.BouncyCastle.Utilities.Encoders;
 using System;
 using System.Buffers.Text;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
-using static TelveTec.Fido.SmartcardFidoAssertion;
+using static TelveTec.Fido.Smartcard.SmartcardFidoAssertion;
 
 namespace TelveTec.Fido.Smartcard
 {

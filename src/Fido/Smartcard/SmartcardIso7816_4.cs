@@ -7,7 +7,7 @@ namespace TelveTec.Fido.Smartcard
     /// <summary>
     /// Contains methods to run ISO/IEC 7816-4 and CTAP2 commands on smart cards.
     /// </summary>
-    internal class SmartcardIso7816_4
+    internal static class SmartcardIso7816_4
     {
         public const SCardProtocol SCARD_PROTOCOL = SCardProtocol.Any;
 
@@ -156,7 +156,7 @@ namespace TelveTec.Fido.Smartcard
         /// <param name="reader"></param>
         /// <param name="ctapCommandBytes">A CTAP request message with its first byte assigned to the CTAP command name (byte 0x10 or byte 0x04)</param>
         /// <returns>A tuple containing a boolean value indicating whether the CTAP command is successful followed by the CTAP response bytes (without any command status code prepended)</returns>
-        public static (bool,byte[]) RunCTAP2Command(ICardReader reader, byte[] ctapCommandBytes)
+        public static (bool,byte[]) RunCTAP2Command(this ICardReader reader, byte[] ctapCommandBytes)
         {
             // An empty request has no command byte to send.
             if (ctapCommandBytes.Length < 1)

@@ -1,0 +1,166 @@
+// Stand-in for the Nager.PublicSuffix package (not served here): the members the program calls.
+// It applies the Public Suffix List rules: the longest matching rule wins, "*." matches any one
+// label, a "!" exception rule wins over all others and makes its own name registrable, and a name
+// that no rule matches has its last label as public suffix.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Nager.PublicSuffix.DomainNormalizers;
+using Nager.PublicSuffix.Models;
+using Nager.PublicSuffix.RuleProviders;
+
+namespace Nager.PublicSuffix
+{
+    public class DomainParser
+    {
+        private readonly BaseRuleProvider ruleProvider;
+        private readonly UriDomainNormalizer domainNormalizer;
+
+        public DomainParser(BaseRuleProvider ruleProvider, UriDomainNormalizer domainNormalizer)
+        {
+            this.ruleProvider = ruleProvider;
+            this.domainNormalizer = domainNormalizer;
+        }
+
+        /// <summary>
+        /// Null for a name with an empty label; RegistrableDomain is null when the name is itself
+        /// a public suffix.
+        /// </summary>
+        public DomainInfo Parse(string domain)
+        {
+            string[] labels = domainNormalizer.Normalize(domain).Split('.');
+            if (labels.Any(string.IsNullOrEmpty))
+            {
+                return null;
+            }
+
+            int suffixLength = 1;
+            for (int i = labels.Length - 1; i >= 0; i--)
+            {
+                string name = string.Join(".", labels.Skip(i));
+                string wildcard = string.Join(".", new[] { "*" }.Concat(labels.Skip(i + 1)));
+                if (ruleProvider.Rules.ContainsKey("!" + name))
+                {
+                    suffixLength = labels.Length - i - 1;
+                    break;
+                }
+                if (ruleProvider.Rules.ContainsKey(name) || ruleProvider.Rules.ContainsKey(wildcard))
+                {
+                    suffixLength = labels.Length - i;
+                }
+            }
+
+            return new DomainInfo
+            {
+                RegistrableDomain = labels.Length > suffixLength ? string.Join(".", labels.Skip(labels.Length - suffixLength - 1)) : null
+            };
+        }
+    }
+}
+
+namespace Nager.PublicSuffix.Models
+{
+    public class DomainInfo
+    {
+        public string RegistrableDomain { get; set; }
+    }
+
+    public enum TldRuleDivision
+    {
+        ICANN,
+        Private
+    }
+
+    public enum TldRuleDivisionFilter
+    {
+        All,
+        ICANNOnly,
+        PrivateOnly
+    }
+
+    /// <summary>A rule as written in the list, with its "*." or "!" kept in Name.</summary>
+    public class TldRule
+    {
+        public string Name { get; set; }
+        public TldRuleDivision Division { get; set; }
+    }
+}
+
+namespace Nager.PublicSuffix.RuleParsers
+{
+    public class TldRuleParser
+    {
+        private readonly TldRuleDivisionFilter filter;
+
+        public TldRuleParser(TldRuleDivisionFilter filter)
+        {
+            this.filter = filter;
+        }
+
+        /// <summary>
+        /// One rule per line, up to the first blank; "//" lines are comments, but for the markers
+        /// that open the ICANN and private sections.
+        /// </summary>
+        public IEnumerable<TldRule> ParseRules(string content)
+        {
+            var rules = new List<TldRule>();
+            TldRuleDivision division = TldRuleDivision.ICANN;
+            foreach (string rawLine in content.Split('\n'))
+            {
+                string line = rawLine.Trim();
+                if (line.StartsWith("//"))
+                {
+                    if (line.Contains("===BEGIN PRIVATE DOMAINS===")) division = TldRuleDivision.Private;
+                    if (line.Contains("===BEGIN ICANN DOMAINS===")) division = TldRuleDivision.ICANN;
+                    continue;
+                }
+                if (line.Length == 0)
+                {
+                    continue;
+                }
+                if (filter == TldRuleDivisionFilter.All
+                    || (filter == TldRuleDivisionFilter.ICANNOnly && division == TldRuleDivision.ICANN)
+                    || (filter == TldRuleDivisionFilter.PrivateOnly && division == TldRuleDivision.Private))
+                {
+                    rules.Add(new TldRule { Name = line.Split(' ', '\t')[0].ToLowerInvariant(), Division = division });
+                }
+            }
+            return rules;
+        }
+    }
+}
+
+namespace Nager.PublicSuffix.RuleProviders
+{
+    public abstract class BaseRuleProvider
+    {
+        internal Dictionary<string, TldRule> Rules { get; private set; } = new Dictionary<string, TldRule>();
+
+        public abstract Task<bool> BuildAsync(bool ignoreCache, CancellationToken cancellationToken);
+
+        protected void CreateDomainDataStructure(IEnumerable<TldRule> rules)
+        {
+            var byName = new Dictionary<string, TldRule>();
+            foreach (TldRule rule in rules)
+            {
+                byName[rule.Name] = rule;
+            }
+            Rules = byName;
+        }
+    }
+}
+
+namespace Nager.PublicSuffix.DomainNormalizers
+{
+    public class UriDomainNormalizer
+    {
+        /// <summary>The host of a URL, or the name itself, in lower case.</summary>
+        public string Normalize(string domain)
+        {
+            string host = domain.Contains("://") ? new Uri(domain).Host : domain;
+            return host.ToLowerInvariant();
+        }
+    }
+}
