@@ -15,7 +15,7 @@ namespace TelveTec
         /// </summary>
         private const string RegistryPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Lannomex\LoginTC Windows Logon Connector";
         private const string RegistryPathGPO = @"HKEY_LOCAL_MACHINE\SOFTWARE\POLICIES\Lannomex\LoginTC Windows Logon Connector";
-        private const string EventLogSourceName = @"LoginTC Windows Logon Connector";
+        internal const string EventLogSourceName = @"LoginTC Windows Logon Connector";
 
         public static Configuration Make()
         {
