@@ -143,9 +143,44 @@ namespace TelveTec
             return true;
         }
 
+        /// <summary>
+        /// An unlock on a device remembered offline, within the policy's time, needs no second
+        /// factor; otherwise the offline page asks for one against the stored policy.
+        /// </summary>
         public void AuthenticateOffline(MainWindow mainWindow, Configuration configuration, string sid, string username, UsageScenario usageScenario, bool isRemote)
         {
-            throw new NotImplementedException();
+            Logger logger = new EventLogLogger(ConfigurationFactory.EventLogSourceName);
+            UserData userData = UserDirectory.GetUserData(sid);
+            UserOfflinePolicy offlinePolicy = UserDirectory.GetOfflinePolicy(sid);
+
+            if (usageScenario == UsageScenario.UnlockWorkstation
+                && offlinePolicy != null
+                && offlinePolicy.IsOfflineRememberedDevicesEnabled
+                && userData.RememberedDevicesOfflineDeviceHash != null
+                && userData.RememberedDevicesOfflineDeviceHashDateTime?.AddMinutes(offlinePolicy.RememberedDevicesDurationMinutes) > DateTime.UtcNow
+                && userData.RememberedDevicesOfflineDeviceHash == RememberedDevicesEnvironment.GetDeviceHash(configuration, logger, userData.RememberedDevicesOfflineSalt))
+            {
+                logger.Log("User " + username + " was authenticated offline with a remembered device", SeverityLevel.Information);
+                mainWindow.FinishWithResult(true);
+                return;
+            }
+
+            mainWindow.ShowOfflineAuthenticationUserControl(new OfflineAuthenticationUserControl.Params
+            {
+                MainWindow = mainWindow,
+                Context = new OfflineAuthenticationContext
+                {
+                    Logger = logger,
+                    Configuration = configuration,
+                    Sid = sid,
+                    UsageScenario = usageScenario,
+                    IsRemote = isRemote
+                },
+                OfflinePolicy = offlinePolicy,
+                Username = username,
+                ShouldCreateRememberedDeviceSession = usageScenario == UsageScenario.Logon,
+                ShouldAttemptAuthenticationWithRememberedDevices = usageScenario == UsageScenario.UnlockWorkstation
+            });
         }
 
         /// <summary>

@@ -46,5 +46,15 @@ namespace TelveTec.Tests
             Assert.Empty(PasscodeGridChallengeResponse.FromString("a00a13a245").GetResponses());
             Assert.Throws<ArgumentNullException>(() => PasscodeGridChallengeResponse.FromString(null));
         }
+
+        [Fact]
+        public void GeneratedChallengeHasThreeDistinctGridCoordinates()
+        {
+            IList<string> coordinates = AuthenticationHelper.GenerateChallenge().GetAlphanumericCoordinates();
+
+            Assert.Equal(3, coordinates.Count);
+            Assert.Equal(3, coordinates.Distinct().Count());
+            Assert.All(coordinates, coordinate => Assert.True(PasscodeGridGrid.IsValidAlphanumericCoordinate(coordinate)));
+        }
     }
 }
