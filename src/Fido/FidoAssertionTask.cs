@@ -1,6 +1,7 @@
 using Fido2Net;
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace TelveTec.Fido
@@ -16,6 +17,9 @@ namespace TelveTec.Fido
 
         private AlvoNexU2FTokenAssertionTask alvoNexU2FTokenAssertionTask;
         private AlvoNexSmartcardAssertionTask alvoNexSmartcardAssertionTask;
+
+        private int resultDelivered;
+        private CancellationTokenSource timeoutCancellation;
 
         public FidoAssertionTask(FidoAssertionChallenge fidoAssertionChallenge, Func<List<FidoDeviceInfo>> onGetDeviceList, Func<int, string> onRequestPin , Action onNotifyProcessingCard, Action onNotifyWaitingForUserInteraction, Action<int> onNotifyWaitingForBuiltInUserVerificationInteraction, Action<FidoAssertionResult> onHandleFidoAssertionResult, AlvoNex.Util.Logger.Logger logger)
         {   
@@ -53,26 +57,32 @@ namespace TelveTec.Fido
 
         public void StartAlvoNexAssertion()
         {
+            resultDelivered = 0;
+            timeoutCancellation = new CancellationTokenSource();
             alvoNexU2FTokenAssertionTask.Start();
             alvoNexSmartcardAssertionTask.Start();
-            // This 60-second delay is never cancelled. After 60 s the handler receives
-            // ActionTimeout even if a result was already delivered, so onHandleFidoAssertionResult
-            // can be called more than once.
-            Task.Delay(TimeSpan.FromSeconds(60)).ContinueWith(_ => { FinishAlvoNexAssertionWithResult(new FidoAssertionResult(FidoAssertionResultStatus.Error, CtapStatus.ActionTimeout)); });            
+            // Without a result within 60 seconds the run ends with ActionTimeout. The first result
+            // of the run cancels this delay, so the handler is called once.
+            Task.Delay(TimeSpan.FromSeconds(60), timeoutCancellation.Token).ContinueWith(_ => { FinishAlvoNexAssertionWithResult(new FidoAssertionResult(FidoAssertionResultStatus.Error, CtapStatus.ActionTimeout)); }, TaskContinuationOptions.OnlyOnRanToCompletion);            
         }
 
         public void StopAlvoNexAssertion()
         {
-            // Reached from every completion path and from the timeout, so it can run several times
-            // for one assertion.
+            // Reached from the first result of a run and from the window that stops it, so it can
+            // run twice for one assertion.
             alvoNexSmartcardAssertionTask.Stop();
             alvoNexU2FTokenAssertionTask.Stop();            
         }
 
         private void FinishAlvoNexAssertionWithResult(FidoAssertionResult fidoAssertionResult)
         {
-            // Both tasks are stopped before the result is passed on, whichever of them produced
-            // it.
+            // Only the first result of a run is passed on. Both tasks are stopped before it is,
+            // whichever of them produced it.
+            if (Interlocked.Exchange(ref resultDelivered, 1) == 1)
+            {
+                return;
+            }
+            timeoutCancellation.Cancel();
             StopAlvoNexAssertion();
             onHandleFidoAssertionResult(fidoAssertionResult);
         }
