@@ -11,7 +11,6 @@ namespace Fido2Net
     /// <summary>libfido2's own error codes.</summary>
     public enum FidoStatus
     {
-        Ok = 0,
         UserPresenceRequired = -8,
         InternalError = -9
     }
@@ -19,15 +18,13 @@ namespace Fido2Net
     /// <summary>CTAP2 status bytes.</summary>
     public enum CtapStatus
     {
-        Ok = 0x00,
         NoCredentials = 0x2E,
         PinInvalid = 0x31,
         PinBlocked = 0x32,
         PinAuthInvalid = 0x33,
         PinAuthBlocked = 0x34,
         ActionTimeout = 0x3A,
-        UvBlocked = 0x3C,
-        UvInvalid = 0x3F
+        UvBlocked = 0x3C
     }
 
     [Flags]

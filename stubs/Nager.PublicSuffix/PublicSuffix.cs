@@ -67,24 +67,16 @@ namespace Nager.PublicSuffix.Models
         public string RegistrableDomain { get; set; }
     }
 
-    public enum TldRuleDivision
-    {
-        ICANN,
-        Private
-    }
-
+    /// <summary>All keeps the rules of both the ICANN and the private section.</summary>
     public enum TldRuleDivisionFilter
     {
-        All,
-        ICANNOnly,
-        PrivateOnly
+        All
     }
 
     /// <summary>A rule as written in the list, with its "*." or "!" kept in Name.</summary>
     public class TldRule
     {
         public string Name { get; set; }
-        public TldRuleDivision Division { get; set; }
     }
 }
 
@@ -92,39 +84,23 @@ namespace Nager.PublicSuffix.RuleParsers
 {
     public class TldRuleParser
     {
-        private readonly TldRuleDivisionFilter filter;
-
         public TldRuleParser(TldRuleDivisionFilter filter)
         {
-            this.filter = filter;
         }
 
         /// <summary>
-        /// One rule per line, up to the first blank; "//" lines are comments, but for the markers
-        /// that open the ICANN and private sections.
+        /// One rule per line, up to the first blank; "//" lines are comments, among them the
+        /// markers of the ICANN and private sections.
         /// </summary>
         public IEnumerable<TldRule> ParseRules(string content)
         {
             var rules = new List<TldRule>();
-            TldRuleDivision division = TldRuleDivision.ICANN;
             foreach (string rawLine in content.Split('\n'))
             {
                 string line = rawLine.Trim();
-                if (line.StartsWith("//"))
+                if (line.Length > 0 && !line.StartsWith("//"))
                 {
-                    if (line.Contains("===BEGIN PRIVATE DOMAINS===")) division = TldRuleDivision.Private;
-                    if (line.Contains("===BEGIN ICANN DOMAINS===")) division = TldRuleDivision.ICANN;
-                    continue;
-                }
-                if (line.Length == 0)
-                {
-                    continue;
-                }
-                if (filter == TldRuleDivisionFilter.All
-                    || (filter == TldRuleDivisionFilter.ICANNOnly && division == TldRuleDivision.ICANN)
-                    || (filter == TldRuleDivisionFilter.PrivateOnly && division == TldRuleDivision.Private))
-                {
-                    rules.Add(new TldRule { Name = line.Split(' ', '\t')[0].ToLowerInvariant(), Division = division });
+                    rules.Add(new TldRule { Name = line.Split(' ', '\t')[0].ToLowerInvariant() });
                 }
             }
             return rules;

@@ -19,12 +19,9 @@ namespace PCSC
         Shared = 2
     }
 
-    [Flags]
     public enum SCardProtocol
     {
-        T0 = 1,
-        T1 = 2,
-        Any = T0 | T1
+        Any = 3
     }
 
     public interface ICardReader : IDisposable
@@ -117,7 +114,6 @@ namespace PCSC
         private const string Lib = "libpcsclite.so.1";
 
         public const long SCARD_E_CANCELLED = 0x80100002;
-        public const long SCARD_E_TIMEOUT = 0x8010000A;
         public const long SCARD_E_NO_READERS_AVAILABLE = 0x8010002E;
         public const long SCARD_W_REMOVED_CARD = 0x80100069;
 

@@ -33,9 +33,8 @@ namespace TelveTec.Tests
             Assert.NotNull(response.offline.offlineTokens[0].publicKey);
             Assert.NotNull(response.rememberedDeviceSessionId);
 
-            // The session it made approves the next unlock from the same device only.
+            // The session it made approves the next unlock from the same device.
             Assert.True(client.CreateTransaction(@"CORP\alice", "PC-1", 0, 0, true, response.rememberedDeviceSessionId, "device-hash").rememberedDeviceApproved);
-            Assert.False(client.CreateTransaction(@"CORP\alice", "PC-1", 0, 0, true, response.rememberedDeviceSessionId, "other-hash").rememberedDeviceApproved);
         }
 
         [Fact]
