@@ -1,5 +1,6 @@
 using AlvoNex.Util.Logger;
 using TelveTec.Authentication;
+using TelveTec.Fido.Smartcard;
 using TelveTec.User;
 using TelveTec.Utils;
 using Org.BouncyCastle.Utilities.Encoders;
@@ -220,10 +221,7 @@ namespace TelveTec
                 return null;
             }
 
-            using (SHA256 sha256 = SHA256.Create())
-            {
-                return Hex.ToHexString(sha256.ComputeHash(Encoding.UTF8.GetBytes(salt + secret)));
-            }
+            return Hex.ToHexString(SmartcardFidoPinProtocol.Sha256(Encoding.UTF8.GetBytes(salt + secret)));
         }
 
         /// <summary>

@@ -41,12 +41,12 @@ namespace Nager.PublicSuffix
             {
                 string name = string.Join(".", labels.Skip(i));
                 string wildcard = string.Join(".", new[] { "*" }.Concat(labels.Skip(i + 1)));
-                if (ruleProvider.Rules.ContainsKey("!" + name))
+                if (ruleProvider.Rules.Contains("!" + name))
                 {
                     suffixLength = labels.Length - i - 1;
                     break;
                 }
-                if (ruleProvider.Rules.ContainsKey(name) || ruleProvider.Rules.ContainsKey(wildcard))
+                if (ruleProvider.Rules.Contains(name) || ruleProvider.Rules.Contains(wildcard))
                 {
                     suffixLength = labels.Length - i;
                 }
@@ -112,18 +112,14 @@ namespace Nager.PublicSuffix.RuleProviders
 {
     public abstract class BaseRuleProvider
     {
-        internal Dictionary<string, TldRule> Rules { get; private set; } = new Dictionary<string, TldRule>();
+        /// <summary>The rule names, "*." and "!" included.</summary>
+        internal HashSet<string> Rules { get; private set; } = new HashSet<string>();
 
         public abstract Task<bool> BuildAsync(bool ignoreCache, CancellationToken cancellationToken);
 
         protected void CreateDomainDataStructure(IEnumerable<TldRule> rules)
         {
-            var byName = new Dictionary<string, TldRule>();
-            foreach (TldRule rule in rules)
-            {
-                byName[rule.Name] = rule;
-            }
-            Rules = byName;
+            Rules = new HashSet<string>(rules.Select(rule => rule.Name));
         }
     }
 }
