@@ -256,6 +256,7 @@ namespace TelveTec
             // RNG.
             byte[] seed = new byte[32];
             rng.GetBytes(seed);
+            rng.Dispose();
             Org.BouncyCastle.Security.SecureRandom secureRandom = new Org.BouncyCastle.Security.SecureRandom();
             secureRandom.SetSeed(seed);
             return secureRandom;

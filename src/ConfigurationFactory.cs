@@ -29,9 +29,9 @@ namespace TelveTec
                 0
             ) > 0;
 
-            // Comma list. Blanks are trimmed and empty entries dropped, so "host1, ,host2" gives
-            // ["host1","host2"].
-            List<string> apiHosts = GetRegistryValue<string>("ApiHost")
+            // Comma list; an absent list reads as empty. Blanks are trimmed and empty entries
+            // dropped, so "host1, ,host2" gives ["host1","host2"].
+            List<string> apiHosts = (GetRegistryValue<string>("ApiHost") ?? "")
                 .Split(',')
                 .Select(h => h.Trim())
                 .Where(h => h.Length > 0)
@@ -56,29 +56,29 @@ namespace TelveTec
                 null
             );
 
-            List<string> challengeUsersList = GetRegistryValue<string>("ChallengeUsers").Split(',')
+            List<string> challengeUsersList = (GetRegistryValue<string>("ChallengeUsers") ?? "").Split(',')
                                                                 .Select(user => user.ToLowerInvariant().Trim())
                                                                 .Where(user => user.Contains(@"\"))
                                                                 .ToList();
 
             // Group names need no domain prefix. Only empty entries are dropped.
-            List<string> challengeGroupsList = GetRegistryValue<string>("ChallengeGroups").Split(',')
+            List<string> challengeGroupsList = (GetRegistryValue<string>("ChallengeGroups") ?? "").Split(',')
                                                                  .Select(group => group.ToLowerInvariant().Trim())
                                                                  .Where(group => group.Length > 0)
                                                                  .ToList();
 
-            List<string> bypassUsersList = GetRegistryValue<string>("BypassUsers").Split(',')
+            List<string> bypassUsersList = (GetRegistryValue<string>("BypassUsers") ?? "").Split(',')
                                                             .Select(user => user.ToLowerInvariant().Trim())
                                                             .Where(user => user.Contains(@"\"))
                                                             .ToList();
 
-            List<string> bypassGroupsList = GetRegistryValue<string>("BypassGroups").Split(',')
+            List<string> bypassGroupsList = (GetRegistryValue<string>("BypassGroups") ?? "").Split(',')
                                                              .Select(group => group.ToLowerInvariant().Trim())
                                                              .Where(group => group.Length > 0)
                                                              .ToList();
 
             // Entries are kept in their original case, only trimmed.
-            List<string> credentialProviderWhitelist = GetRegistryValue<string>("CredentialProviderWhitelist")
+            List<string> credentialProviderWhitelist = (GetRegistryValue<string>("CredentialProviderWhitelist") ?? "")
                                                         .Split(',')
                                                         .Select(guid => guid.Trim())
                                                         .Where(guid => guid.Length > 0)

@@ -14,6 +14,7 @@ namespace TelveTec
     public partial class MainWindow : Window
     {
         public bool IsAuthenticated { get; private set; }
+        private int finished;
 
         private string sid;
         private IntPtr token;
@@ -78,6 +79,8 @@ namespace TelveTec
 
         public void FinishWithResult(bool result)
         {
+            // Only the first result counts, so a timeout firing as a sign-in ends cannot undo it.
+            if (Interlocked.Exchange(ref finished, 1) == 1) return;
             // Set before closing, so the result is readable once the window has closed.
             IsAuthenticated = result;
 
@@ -199,10 +202,11 @@ namespace TelveTec
             {
                 progressBarDelayTimer.Start();
                 authenticationTimeoutTimer.Start();
-                // The hook is added only if registration succeeded.
+                // The hook is added only if registration succeeded, on the UI thread that owns the
+                // window's source.
                 if (WinApi.RegisterForCurrentRemoteSessionNotifications(windowHandle))
                 {
-                    HwndSource.FromHwnd(windowHandle).AddHook(WndProc);
+                    Dispatcher.Invoke(() => HwndSource.FromHwnd(windowHandle).AddHook(WndProc));
                 }
                 new AuthenticationHelper().Authenticate(this, sid, token, usageScenarioValue, isRemote);
             });

@@ -92,8 +92,7 @@ namespace TelveTec
                         // publicKey was read as URL-safe Base64: '-' and '_' are mapped back, but
                         // no '=' padding is added, so the server value must already be padded. The
                         // QR carries the token id and the fresh otp together with these key bytes.
-                        Bitmap bitmap = QRCodeGenerator.GenerateQRMessage(token.id, otp, publicKey, options);
-
+                        using (Bitmap bitmap = QRCodeGenerator.GenerateQRMessage(token.id, otp, publicKey, options))
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
 

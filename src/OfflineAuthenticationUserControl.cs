@@ -304,6 +304,8 @@ namespace TelveTec
                                 this.authenticationUserControl.Finalize(true);
                                 return;
                             }
+                            // The policy no longer permits it: shown to the page as a failure.
+                            authenticationUserControl.webBrowser.InvokeScript("externalU2FAuthenticationError");
                         }
                         else
                         {
@@ -519,6 +521,7 @@ namespace TelveTec
                                 offlineToken.Id, passcode, publicKeyBytes, encodingOptions
                             );
                             string base64QRImage;
+                            using (qrBitmap)
                             using(MemoryStream stream = new MemoryStream())
                             {
                                 qrBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
@@ -559,7 +562,9 @@ namespace TelveTec
                 if (_params.OfflinePolicy.IsPasscodeGridEnabled) {
                     if (_params.OfflinePolicy.PasscodeGridGrid != null) {
                         authenticationMethods.Add(new PasscodeGridAuthenticationMethod());
-                        var offlinePolicy = _params.OfflinePolicy;
+                        // Read from the directory again, so counts, used codes and steps saved by
+                        // tries since the last render are kept in the policy saved below.
+                        var offlinePolicy = _params.OfflinePolicy = UserDirectory.GetOfflinePolicy(_params.Context.Sid);
                         // Each render makes a new challenge and replaces the stored one, so a
                         // challenge shown earlier stops working. TsExpired is in Unix
                         // milliseconds, now plus the challenge lifespan.

@@ -524,6 +524,10 @@ namespace TelveTec
                                 mainOfflineWindow.isAuthenticated = true;
                                 mainOfflineWindow.Close();
                             }
+                            else
+                            {
+                                mainOfflineWindow.webBrowser.InvokeScript("externalU2FAuthenticationError");
+                            }
                         }
                         else
                         {

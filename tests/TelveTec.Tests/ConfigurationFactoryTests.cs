@@ -62,6 +62,25 @@ namespace TelveTec.Tests
         }
 
         [Fact]
+        public void AbsentListsAreEmpty()
+        {
+            ResetSettings("api1.example.com");
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegistryPath.Substring("HKEY_LOCAL_MACHINE\\".Length), true))
+            {
+                foreach (string name in new[] { "ChallengeUsers", "ChallengeGroups", "BypassUsers", "BypassGroups", "CredentialProviderWhitelist" })
+                {
+                    key.DeleteValue(name);
+                }
+            }
+
+            Configuration configuration = ConfigurationFactory.Make();
+
+            Assert.Empty(configuration.ChallengeUsersList);
+            Assert.Empty(configuration.BypassGroupsList);
+            Assert.Empty(configuration.CredentialProviderWhitelist);
+        }
+
+        [Fact]
         public void NoUsableHostThrows()
         {
             ResetSettings(" , ");
