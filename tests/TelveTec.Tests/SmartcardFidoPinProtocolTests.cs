@@ -1,11 +1,13 @@
 using System.Linq;
 using System.Text;
 using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
 using PeterO.Cbor;
 using TelveTec.Fido.Smartcard;
 using Xunit;
@@ -16,13 +18,29 @@ namespace TelveTec.Tests
     {
         private static readonly ECDomainParameters P256 = new ECDomainParameters(SecNamedCurves.GetByName("secp256r1").Curve, SecNamedCurves.GetByName("secp256r1").G, SecNamedCurves.GetByName("secp256r1").N);
 
-        /// <summary>The authenticator's side of key agreement, as CTAP 2.1 defines it.</summary>
-        private static byte[] PeerSharedSecret(int version, ECPrivateKeyParameters peerPrivateKey, SmartcardFidoPinProtocol.COSE_Key platformKey)
+        private static AsymmetricCipherKeyPair NewPeer(out SmartcardFidoPinProtocol.COSE_Key peerKey)
+        {
+            var generator = new ECKeyPairGenerator();
+            generator.Init(new ECKeyGenerationParameters(P256, new SecureRandom()));
+            var peer = generator.GenerateKeyPair();
+            var peerPoint = ((ECPublicKeyParameters)peer.Public).Q.Normalize();
+            peerKey = new SmartcardFidoPinProtocol.COSE_Key { kty = 2, alg = -25, crv = 1, x = peerPoint.AffineXCoord.GetEncoded(), y = peerPoint.AffineYCoord.GetEncoded() };
+            return peer;
+        }
+
+        /// <summary>The x coordinate of the shared point as the 32 bytes CTAP 2.1 names Z.</summary>
+        private static byte[] SharedZ(AsymmetricCipherKeyPair peer, SmartcardFidoPinProtocol.COSE_Key platformKey)
         {
             var platformPoint = P256.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, platformKey.x), new Org.BouncyCastle.Math.BigInteger(1, platformKey.y));
             var agreement = new ECDHBasicAgreement();
-            agreement.Init(peerPrivateKey);
-            byte[] z = agreement.CalculateAgreement(new ECPublicKeyParameters(platformPoint, P256)).ToByteArrayUnsigned();
+            agreement.Init(peer.Private);
+            return BigIntegers.AsUnsignedByteArray(32, agreement.CalculateAgreement(new ECPublicKeyParameters(platformPoint, P256)));
+        }
+
+        /// <summary>The authenticator's side of key agreement, as CTAP 2.1 defines it.</summary>
+        private static byte[] PeerSharedSecret(int version, AsymmetricCipherKeyPair peer, SmartcardFidoPinProtocol.COSE_Key platformKey)
+        {
+            byte[] z = SharedZ(peer, platformKey);
             if (version == 1)
             {
                 return SmartcardFidoPinProtocol.Sha256(z);
@@ -44,23 +62,39 @@ namespace TelveTec.Tests
         [InlineData(2, 64, 32, 32)]
         public void BothSidesDeriveTheSameSecretAndItEncryptsAndAuthenticates(int version, int secretLength, int encryptedPinHashLength, int authenticateLength)
         {
-            var generator = new ECKeyPairGenerator();
-            generator.Init(new ECKeyGenerationParameters(P256, new SecureRandom()));
-            var peer = generator.GenerateKeyPair();
-            var peerPoint = ((ECPublicKeyParameters)peer.Public).Q.Normalize();
-            var peerKey = new SmartcardFidoPinProtocol.COSE_Key { kty = 2, alg = -25, crv = 1, x = peerPoint.AffineXCoord.GetEncoded(), y = peerPoint.AffineYCoord.GetEncoded() };
+            var peer = NewPeer(out var peerKey);
             SmartcardFidoPinProtocol protocol = SmartcardFidoPinProtocol.GetInstance(version);
 
             var (platformKey, sharedSecret) = protocol.Encapsulate(SmartcardFidoPinProtocol.COSE_Key.FromCbor(peerKey.ToCbor()));
 
             Assert.Equal(version, protocol.Version);
             Assert.Equal(secretLength, sharedSecret.Length);
-            Assert.Equal(PeerSharedSecret(version, (ECPrivateKeyParameters)peer.Private, platformKey), sharedSecret);
+            Assert.Equal(PeerSharedSecret(version, peer, platformKey), sharedSecret);
             byte[] pinHash = protocol.ComputePinHash("1234");
             byte[] encrypted = protocol.Encrypt(sharedSecret, pinHash);
             Assert.Equal(encryptedPinHashLength, encrypted.Length);
             Assert.Equal(pinHash, protocol.Decrypt(sharedSecret, encrypted));
             Assert.Equal(authenticateLength, protocol.Authenticate(sharedSecret, new byte[32]).Length);
+        }
+
+        [Fact]
+        public void SharedPointWithALeadingZeroByteStillGivesThePeersSecret()
+        {
+            var peer = NewPeer(out var peerKey);
+            SmartcardFidoPinProtocol protocol = SmartcardFidoPinProtocol.GetInstance(1);
+
+            // About one shared point in 256 has an x coordinate whose first byte is zero.
+            for (int i = 0; i < 5000; i++)
+            {
+                var (platformKey, sharedSecret) = protocol.Encapsulate(peerKey);
+                byte[] z = SharedZ(peer, platformKey);
+                if (z[0] == 0)
+                {
+                    Assert.Equal(SmartcardFidoPinProtocol.Sha256(z), sharedSecret);
+                    return;
+                }
+            }
+            Assert.Fail("No shared point with a leading zero byte came up.");
         }
 
         [Fact]

@@ -62,6 +62,16 @@ namespace TelveTec.Tests
             Assert.True(success);
             Assert.Equal(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD, 0xEE }, response);
             Assert.Equal(new byte[] { 0x00, 0xC0, 0x00, 0x00, 0x03 }, reader.Sent[1]);
+
+            // 61 00 leaves 256 bytes pending, asked for with Le 00.
+            byte[] pending = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+            reader = new ScriptedCardReader(new byte[] { 0x00, 0x61, 0x00 }, pending.Concat(Ok).ToArray());
+
+            (success, response) = reader.RunCTAP2Command(new byte[] { 0x04 });
+
+            Assert.True(success);
+            Assert.Equal(pending, response);
+            Assert.Equal(new byte[] { 0x00, 0xC0, 0x00, 0x00, 0x00 }, reader.Sent[1]);
         }
 
         [Fact]

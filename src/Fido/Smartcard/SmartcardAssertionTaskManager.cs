@@ -64,6 +64,18 @@ namespace TelveTec.Fido.Smartcard
             }
         }
 
+        /// <summary>
+        /// Stops the debounce timer, so a card event seen before the listener stopped starts no task.
+        /// </summary>
+        public void Stop()
+        {
+            lock (connectedReaders)
+            {
+                timer.Stop();
+                timer.Dispose();
+            }
+        }
+
         private void HandleCardConnectedStatusChanged()
         {
             lock (connectedReaders)
@@ -103,7 +115,10 @@ namespace TelveTec.Fido.Smartcard
 
         private void HandleAssertionTaskComplete(string readerName)
         {
-            assertionTask = null;
+            lock (connectedReaders)
+            {
+                assertionTask = null;
+            }
         }
 
         // We need to block parallel assertion calls, we've opted in to only allow one assertion at a time

@@ -34,6 +34,7 @@ namespace TelveTec.Fido.Smartcard
             // the dictionary is being emptied.
             StopDeviceMonitor();
             CleanUpCardMonitors();
+            smartcardAssertionTaskManager.Stop();
         }
 
         #region Device Monitor
@@ -84,14 +85,14 @@ namespace TelveTec.Fido.Smartcard
             cardMonitor.CardInserted += CardMonitor_CardInserted;
             cardMonitor.CardRemoved += CardMonitor_CardRemoved;
             cardMonitor.MonitorException += CardMonitor_MonitorException;
-            cardMonitor.Start(readerName);
-
+            // Added before Start, so a monitor whose start fails is still released with the others.
             this.cardMonitors.Add(readerName, cardMonitor);
+            cardMonitor.Start(readerName);
         }
 
         private void DestroyCardMonitor(string readerName)
         {
-            var cardMonitor = this.cardMonitors[readerName];
+            this.cardMonitors.TryGetValue(readerName, out var cardMonitor);
             if (cardMonitor == null)
             {
                 return;

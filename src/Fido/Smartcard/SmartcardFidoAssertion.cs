@@ -56,13 +56,14 @@ namespace TelveTec.Fido.Smartcard
         /// </summary>
         private void PerformAssertion(string readerName, AssertionParams assertionParams, AssertionCallbacks assertionCallbacks, DeviceListenerCallbacks deviceListenerCallbacks)
         {
+            SmartcardFidoDeviceInfo deviceInfo = null;
             try
             {
                 deviceListenerCallbacks.OnEngageAssertionLock(readerName);
 
                 assertionCallbacks.OnNotifyAssertionStarted();
 
-                var deviceInfo = SmartcardFidoAssertionPreflight.Run(readerName, assertionParams);
+                deviceInfo = SmartcardFidoAssertionPreflight.Run(readerName, assertionParams);
                 // A key that fails preflight ends the run without OnAssertionComplete. Only the
                 // finally callbacks fire.
                 if (deviceInfo == null)
@@ -92,6 +93,12 @@ namespace TelveTec.Fido.Smartcard
             catch (Exception ex)
             {
                 Console.WriteLine($"Ignoring exception thrown: {ex.Message}");
+                // Past preflight the card is this run's, so the caller is given the failure; before
+                // it, as for a card that fails preflight, the run ends silently.
+                if (deviceInfo != null)
+                {
+                    assertionCallbacks.OnAssertionComplete(AssertionExceptionResult.With(ex));
+                }
             }
             finally
             {

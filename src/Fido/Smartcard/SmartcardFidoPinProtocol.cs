@@ -117,10 +117,11 @@ namespace TelveTec.Fido.Smartcard
 
             var agreement = new ECDHBasicAgreement();
             agreement.Init(privateKey);
-            // Basic ECDH returns the x coordinate of the shared point.
+            // Basic ECDH returns the x coordinate of the shared point, which Kdf takes as 32 bytes,
+            // leading zeros kept, as the authenticator does.
             var agreementValue = agreement.CalculateAgreement(devPubKeyParams);
 
-            var sharedSecret = Kdf(agreementValue.ToByteArrayUnsigned());
+            var sharedSecret = Kdf(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, agreementValue));
 
             return (coseKey, sharedSecret);
         }
@@ -229,6 +230,7 @@ namespace TelveTec.Fido.Smartcard
                 var rng = RandomNumberGenerator.Create();
                 // A fresh IV is drawn per call and sent in front of the ciphertext.
                 rng.GetBytes(iv, 0, iv.Length);
+                rng.Dispose();
 
                 using (var aes = Aes.Create())
                 {

@@ -310,7 +310,7 @@ namespace TelveTec.Fido.Smartcard
             if (nextResponseLength == 0)
             {
                 // If SW2 == 00, then 256 bytes are available
-                nextResponseLength = BYTE_LENGTH_APDU_DATA_MAX;
+                nextResponseLength = BYTE_LENGTH_APDU_RESPONSE_MAX;
             }
 
             var getRespApdu = new CommandApdu(IsoCase.Case2Short, SCardProtocol.Any)
