@@ -103,8 +103,9 @@ namespace TelveTec.Utils
                 }
             }
 
-            // Every label is non-empty, as in "a.b.c", so the name counts as registrable.
-            return true;
+            // Every label is non-empty, as in "a.b.c", but no list rule covers the name: a custom
+            // TLD or an intranet host, which is not registrable.
+            return false;
         }
     }
 

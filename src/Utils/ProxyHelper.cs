@@ -93,9 +93,11 @@ namespace TelveTec.Utils
 
             // IntPtr.Zero is passed, so no session handle is supplied.
             bool success = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_PROXY, buffer, Marshal.SizeOf(proxyInfo));
-            // The buffer is freed whether or not the call succeeded, and only the result is
-            // returned.
+            // The buffer and both strings are freed whether or not the call succeeded, and only
+            // the result is returned.
             Marshal.FreeCoTaskMem(buffer);
+            Marshal.FreeHGlobal(proxyInfo.proxy);
+            Marshal.FreeHGlobal(proxyInfo.proxyBypass);
 
             return success;
         }

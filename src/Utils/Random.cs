@@ -24,7 +24,10 @@ namespace TelveTec.Utils
             // 32 random bytes encode to a 44-character Base64 string. The salt comes from a
             // cryptographic random generator.
             byte[] salt = new byte[32];
-            new RNGCryptoServiceProvider().GetBytes(salt);
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+            {
+                rng.GetBytes(salt);
+            }
 
             return Convert.ToBase64String(salt);
         }

@@ -109,9 +109,9 @@ namespace TelveTec.Utils
                 "SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'"
             );
 
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(query);
-            ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get();
-            ManagementObjectCollection.ManagementObjectEnumerator managementObjectEnumerator = managementObjectCollection.GetEnumerator();
+            using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(query);
+            using ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get();
+            using ManagementObjectCollection.ManagementObjectEnumerator managementObjectEnumerator = managementObjectCollection.GetEnumerator();
 
             // Throws unless exactly one primary operating system row is returned.
             if (!managementObjectEnumerator.MoveNext() || managementObjectCollection.Count != 1)

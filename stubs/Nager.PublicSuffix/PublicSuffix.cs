@@ -1,7 +1,7 @@
 // Stand-in for the Nager.PublicSuffix package (not served here): the members the program calls.
 // It applies the Public Suffix List rules: the longest matching rule wins, "*." matches any one
 // label, a "!" exception rule wins over all others and makes its own name registrable, and a name
-// that no rule matches has its last label as public suffix.
+// that no rule matches is not recognized: it has no registrable domain.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,7 @@ namespace Nager.PublicSuffix
 
         /// <summary>
         /// Null for a name with an empty label; RegistrableDomain is null when the name is itself
-        /// a public suffix.
+        /// a public suffix or no rule matches it.
         /// </summary>
         public DomainInfo Parse(string domain)
         {
@@ -36,7 +36,7 @@ namespace Nager.PublicSuffix
                 return null;
             }
 
-            int suffixLength = 1;
+            int suffixLength = labels.Length;
             for (int i = labels.Length - 1; i >= 0; i--)
             {
                 string name = string.Join(".", labels.Skip(i));

@@ -17,6 +17,8 @@ namespace TelveTec.Tests
             Assert.True(PSLHelper.IsRegistrableDomain("www.ck"));
             Assert.True(PSLHelper.IsRegistrableDomain("shop.anything.ck"));
             Assert.False(PSLHelper.IsRegistrableDomain("intranet"));
+            // A name under a top-level domain the list does not hold, as on an intranet.
+            Assert.False(PSLHelper.IsRegistrableDomain("login.corp.internal-tld"));
         }
     }
 }
