@@ -72,7 +72,6 @@ namespace TelveTec.Fido.Smartcard
             lock (connectedReaders)
             {
                 timer.Stop();
-                timer.Dispose();
             }
         }
 
