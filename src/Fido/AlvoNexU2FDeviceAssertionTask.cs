@@ -21,6 +21,9 @@ namespace TelveTec.Fido
 
         private FidoDeviceManager fidoDeviceManager;
 
+        // Set by Stop, so a device that Start opens only after Stop has run is closed again.
+        private volatile bool stopped;
+
         private Func<int, string> onRequestPin;
 
         private Action onNotifyWaitingForUserInteraction;
@@ -51,7 +54,7 @@ namespace TelveTec.Fido
                     fidoDeviceManager.InitializeDevice(fidoDeviceInfo.Path, TimeSpan.FromSeconds(70));
                     // A key that cannot answer for this credential is closed without reporting a
                     // result, leaving other keys free to finish.
-                    if (!CanAssert())
+                    if (stopped || !CanAssert())
                     {
                         fidoDeviceManager.DestroyDevice();
                         return;
@@ -101,9 +104,10 @@ namespace TelveTec.Fido
 
         public void Stop()
         {
+            stopped = true;
             Task.Run(() =>
             {
-                fidoDeviceManager.DestroyDevice();
+                fidoDeviceManager?.DestroyDevice();
             });
         }
 
