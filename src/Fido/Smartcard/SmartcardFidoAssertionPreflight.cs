@@ -31,7 +31,7 @@ namespace TelveTec.Fido.Smartcard
         {
             SmartcardIso7816_4.ActivateFido2Applet(reader);
 
-            byte[] CTAP_GET_INFO_BYTES = { 0x04 };
+            byte[] CTAP_GET_INFO_BYTES = { SmartcardIso7816_4.CTAP_COMMAND_AUTHENTICATOR_GET_INFO };
             var (getInfoSuccess, smartcardResponse) = SmartcardIso7816_4.RunCTAP2Command(reader, CTAP_GET_INFO_BYTES);
             if (!getInfoSuccess)
             {
@@ -65,26 +65,26 @@ namespace TelveTec.Fido.Smartcard
             // The request sends the SHA-256 of the client data, not the data itself. Setting "up"
             // to false lets the probe run without waiting for the user to touch the key.
             var cborRequest = CBORObject.NewMap()
-                .Add(0x01, assertionParams.Rpid)
-                .Add(0x02, clientDataHash)
-                .Add(0x03, CBORObject.NewArray()
+                .Add(SmartcardFidoGetAssertionParamKeys.Rpid, assertionParams.Rpid)
+                .Add(SmartcardFidoGetAssertionParamKeys.ClientDataHash, clientDataHash)
+                .Add(SmartcardFidoGetAssertionParamKeys.AllowList, CBORObject.NewArray()
                     .Add(CBORObject.NewMap()
                         .Add("type", "public-key")
                         .Add("id", assertionParams.CredentialId)
                     )
                 )
-                .Add(0x05, CBORObject.NewMap()
+                .Add(SmartcardFidoGetAssertionParamKeys.Options, CBORObject.NewMap()
                     .Add("up", false)
                 );
 
-            var ctapCmd = new byte[] { 0x02 };
+            var ctapCmd = new byte[] { (byte)SmartcardFidoCtap2Commands.CTAP_CMD_GET_ASSERTION };
 
             var smartcardRequest = ctapCmd.Concat(cborRequest.EncodeToBytes()).ToArray();
 
             var (assertSuccess, smartcardResult) = SmartcardIso7816_4.RunCTAP2Command(reader, smartcardRequest);
-            // A failure whose first response byte is 48 still counts as assertable. Any other
+            // A failure with CTAP2_ERR_NOT_ALLOWED still counts as assertable. Any other
             // failure does not.
-            if (!assertSuccess && smartcardResult.Length > 0 && smartcardResult[0] == 48)
+            if (!assertSuccess && smartcardResult.Length > 0 && smartcardResult[0] == SmartcardIso7816_4.CTAP2_ERR_NOT_ALLOWED)
             {
                 return true;
             }

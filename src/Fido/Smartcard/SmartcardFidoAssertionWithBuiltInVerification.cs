@@ -110,8 +110,8 @@ namespace TelveTec.Fido.Smartcard
         {
             // authenticatorClientPIN (0x06) subcommand 2, getKeyAgreement, returns the key's
             // public key-agreement key under response key 1.
-            var getPinTokenCommandParams = PeterO.Cbor.CBORObject.NewMap().Add(1, pinProtocol.Version).Add(2, 2);
-            var getPinTokenApdu = new byte[] { 0x06 }.Concat(getPinTokenCommandParams.EncodeToBytes()).ToArray();
+            var getPinTokenCommandParams = PeterO.Cbor.CBORObject.NewMap().Add(SmartcardFidoClientPinParamKeys.PinProtocol, pinProtocol.Version).Add(SmartcardFidoClientPinParamKeys.Subcommand, (int)SmartcardFidoClientPinSubcommand.GetKeyAgreement);
+            var getPinTokenApdu = new byte[] { (byte)SmartcardFidoCtap2Commands.CTAP_CMD_CLIENT_PIN }.Concat(getPinTokenCommandParams.EncodeToBytes()).ToArray();
 
             var (getPinTokenSuccess, getPinTokenResponse) = reader.RunCTAP2Command(getPinTokenApdu);
 
@@ -123,15 +123,15 @@ namespace TelveTec.Fido.Smartcard
 
             var getPinTokenResponseCbor = PeterO.Cbor.CBORObject.DecodeFromBytes(getPinTokenResponse);
 
-            var authenticatorKeyAgreementKey = SmartcardFidoPinProtocol.COSE_Key.FromCbor(getPinTokenResponseCbor[1]);
+            var authenticatorKeyAgreementKey = SmartcardFidoPinProtocol.COSE_Key.FromCbor(getPinTokenResponseCbor[SmartcardIso7816_4.CLIENT_PIN_RESPONSE_FIELD_ID_KEY_AGREEMENT]);
 
-            (var useNeedKeyAgreementKey, var sharedSecret) = pinProtocol.Encapsulate(authenticatorKeyAgreementKey);
+            (var platformKey, var sharedSecret) = pinProtocol.Encapsulate(authenticatorKeyAgreementKey);
 
             // Subcommand 6 requests a token through the key's built-in verification, limited to
             // the getAssertion permission (key 9) for this rpId (key 10). Key 3 carries this
             // side's public key so the key derives the same shared secret.
-            getPinTokenCommandParams = PeterO.Cbor.CBORObject.NewMap().Add(1, pinProtocol.Version).Add(2, 6).Add(3, useNeedKeyAgreementKey.ToCbor()).Add(9, Smartcard.SmartcardFidoDevice.CTAP2_PIN_PERMISSION_GA).Add(10, assertionParams.Rpid);
-            getPinTokenApdu = new byte[] { 0x06 }.Concat(getPinTokenCommandParams.EncodeToBytes()).ToArray();
+            getPinTokenCommandParams = PeterO.Cbor.CBORObject.NewMap().Add(SmartcardFidoClientPinParamKeys.PinProtocol, pinProtocol.Version).Add(SmartcardFidoClientPinParamKeys.Subcommand, SmartcardIso7816_4.CLIENT_PIN_SUB_COMMAND_GET_PIN_UV_AUTH_TOKEN_USING_UV).Add(SmartcardFidoClientPinParamKeys.KeyAgreement, platformKey.ToCbor()).Add(SmartcardFidoClientPinParamKeys.Permissions, SmartcardFidoDevice.CTAP2_PIN_PERMISSION_GA).Add(SmartcardFidoClientPinParamKeys.RpId, assertionParams.Rpid);
+            getPinTokenApdu = new byte[] { (byte)SmartcardFidoCtap2Commands.CTAP_CMD_CLIENT_PIN }.Concat(getPinTokenCommandParams.EncodeToBytes()).ToArray();
 
             (getPinTokenSuccess, getPinTokenResponse) = reader.RunCTAP2Command(getPinTokenApdu);
 
@@ -152,29 +152,29 @@ namespace TelveTec.Fido.Smartcard
 
             // The token arrives encrypted under this attempt's shared secret, so only that secret
             // can decrypt it.
-            var pinUvitoken = getPinTokenResponseCbor[2].GetByteString();
-            var pinUvAuthToken = pinProtocol.Decrypt(sharedSecret, pinUvitoken);
+            var pinUvAuthTokenEnc = getPinTokenResponseCbor[SmartcardIso7816_4.CLIENT_PIN_RESPONSE_PIN_UV_AUTH_TOKEN].GetByteString();
+            var pinUvAuthToken = pinProtocol.Decrypt(sharedSecret, pinUvAuthTokenEnc);
 
             return pinUvAuthToken;
         }
 
         private static AssertionResult Finalize(ICardReader reader, AssertionParams assertionParams, SmartcardFidoPinProtocol pinProtocol, byte[] pinUvAuthToken)
         {
-            var clientDataHash = Smartcard.SmartcardFidoPinProtocol.Sha256(assertionParams.ClientData);
+            var clientDataHash = SmartcardFidoPinProtocol.Sha256(assertionParams.ClientData);
             // The token authenticates the clientDataHash, which shows the key that the request
             // holds a token it issued.
-            var signature = pinProtocol.Authenticate(pinUvAuthToken, clientDataHash);
+            var pinUvAuthParam = pinProtocol.Authenticate(pinUvAuthToken, clientDataHash);
 
             // Keys: 1 rpId, 2 clientDataHash, 3 allowList with the one credential, 5 options, 6
             // pinUvAuthParam, 7 protocol version.
             var getAssertionCommandParams = PeterO.Cbor.CBORObject.NewMap()
-                .Add(1, assertionParams.Rpid)
-                .Add(2, clientDataHash)
-                .Add(3, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
-                .Add(5, PeterO.Cbor.CBORObject.NewMap().Add("up", true))
-                .Add(6, signature)
-                .Add(7, pinProtocol.Version);
-            var getAssertionApdu = new byte[] { 0x02 }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
+                .Add(SmartcardFidoGetAssertionParamKeys.Rpid, assertionParams.Rpid)
+                .Add(SmartcardFidoGetAssertionParamKeys.ClientDataHash, clientDataHash)
+                .Add(SmartcardFidoGetAssertionParamKeys.AllowList, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
+                .Add(SmartcardFidoGetAssertionParamKeys.Options, PeterO.Cbor.CBORObject.NewMap().Add("up", true))
+                .Add(SmartcardFidoGetAssertionParamKeys.PinUvAuthParam, pinUvAuthParam)
+                .Add(SmartcardFidoGetAssertionParamKeys.PinUvAuthProtocol, pinProtocol.Version);
+            var getAssertionApdu = new byte[] { (byte)SmartcardFidoCtap2Commands.CTAP_CMD_GET_ASSERTION }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
 
             var (getAssertionSuccess, getAssertionResponse) = reader.RunCTAP2Command(getAssertionApdu);
 
@@ -188,22 +188,22 @@ namespace TelveTec.Fido.Smartcard
 
             // Response key 2 is authenticatorData and key 3 is the signature.
             var data = getAssertionResponseCbor[2].GetByteString();
-            var signatiure = getAssertionResponseCbor[3].GetByteString();
+            var signature = getAssertionResponseCbor[SmartcardFidoGetAssertionResponseKeys.Signature].GetByteString();
 
-            return AssertionSuccessResult.With(data, signatiure);
+            return AssertionSuccessResult.With(data, signature);
         }
 
         private static AssertionResult FinalizeCtap20(ICardReader reader, AssertionParams assertionParams)
         {
-            var clientDataHash = Smartcard.SmartcardFidoPinProtocol.Sha256(assertionParams.ClientData);
+            var clientDataHash = SmartcardFidoPinProtocol.Sha256(assertionParams.ClientData);
 
             // uv true makes the key perform its own verification within this single command.
             var getAssertionCommandParams = PeterO.Cbor.CBORObject.NewMap()
-                    .Add(1, assertionParams.Rpid)
-                    .Add(2, clientDataHash)
-                    .Add(3, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
-                    .Add(5, PeterO.Cbor.CBORObject.NewMap().Add("up", true).Add("uv", true));
-            var getAssertionApdu = new byte[] { 0x02 }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
+                    .Add(SmartcardFidoGetAssertionParamKeys.Rpid, assertionParams.Rpid)
+                    .Add(SmartcardFidoGetAssertionParamKeys.ClientDataHash, clientDataHash)
+                    .Add(SmartcardFidoGetAssertionParamKeys.AllowList, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
+                    .Add(SmartcardFidoGetAssertionParamKeys.Options, PeterO.Cbor.CBORObject.NewMap().Add("up", true).Add("uv", true));
+            var getAssertionApdu = new byte[] { (byte)SmartcardFidoCtap2Commands.CTAP_CMD_GET_ASSERTION }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
 
             var (getAssertionSuccess, getAssertionResponse) = reader.RunCTAP2Command(getAssertionApdu);
 
@@ -222,9 +222,9 @@ namespace TelveTec.Fido.Smartcard
             var getAssertionResponseCbor = PeterO.Cbor.CBORObject.DecodeFromBytes(getAssertionResponse);
 
             var data = getAssertionResponseCbor[2].GetByteString();
-            var signatiure = getAssertionResponseCbor[3].GetByteString();
+            var signature = getAssertionResponseCbor[SmartcardFidoGetAssertionResponseKeys.Signature].GetByteString();
 
-            return AssertionSuccessResult.With(data, signatiure);
+            return AssertionSuccessResult.With(data, signature);
         }
 
         private class UvInvalidException : Exception

@@ -258,14 +258,14 @@ namespace TelveTec.Fido.Smartcard
             var clientDataHash = SmartcardFidoPinProtocol.Sha256(assertionParams.ClientData);
             // The MAC must cover exactly the hash sent as ClientDataHash. It is 16 bytes under
             // version 1 and 32 under version 2.
-            var signature = pinProtocol.Authenticate(pinUvAuthToken, clientDataHash);
+            var pinUvAuthParam = pinProtocol.Authenticate(pinUvAuthToken, clientDataHash);
 
             var cborRequest = CBORObject.NewMap()
                 .Add(SmartcardFidoGetAssertionParamKeys.Rpid, assertionParams.Rpid)
                 .Add(SmartcardFidoGetAssertionParamKeys.ClientDataHash, clientDataHash)
                 .Add(SmartcardFidoGetAssertionParamKeys.AllowList, CBORObject.NewArray().Add(CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
                 .Add(SmartcardFidoGetAssertionParamKeys.Options, CBORObject.NewMap().Add("up", true))
-                .Add(SmartcardFidoGetAssertionParamKeys.PinUvAuthParam, signature)
+                .Add(SmartcardFidoGetAssertionParamKeys.PinUvAuthParam, pinUvAuthParam)
                 .Add(SmartcardFidoGetAssertionParamKeys.PinUvAuthProtocol, pinProtocol.Version);
             var command = Enumerable.Concat(
                 new byte[] { (byte) SmartcardFidoCtap2Commands.CTAP_CMD_GET_ASSERTION },
@@ -278,10 +278,10 @@ namespace TelveTec.Fido.Smartcard
             }
 
             var cborResponse = CBORObject.DecodeFromBytes(response);
-            var rpIdHash = cborResponse[2].GetByteString();
-            var signatureResponse = cborResponse[SmartcardFidoGetAssertionResponseKeys.Signature].GetByteString();
+            var authenticatorData = cborResponse[2].GetByteString();
+            var signature = cborResponse[SmartcardFidoGetAssertionResponseKeys.Signature].GetByteString();
 
-            return SmartcardFidoAssertion.AssertionSuccessResult.With(rpIdHash, signatureResponse);
+            return SmartcardFidoAssertion.AssertionSuccessResult.With(authenticatorData, signature);
         }
     }
 }

@@ -29,11 +29,11 @@ namespace TelveTec.Fido.Smartcard
                         // The options carry only up; with no uv and no pinUvAuthParam the key
                         // checks presence alone.
                         var getAssertionCommandParams = PeterO.Cbor.CBORObject.NewMap()
-                            .Add(1, assertionParams.Rpid)
-                            .Add(2, clientDataHash)
-                            .Add(3, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
-                            .Add(5, PeterO.Cbor.CBORObject.NewMap().Add("up", true));
-                        var getAssertionApdu = new byte[] { 0x02 }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
+                            .Add(SmartcardFidoGetAssertionParamKeys.Rpid, assertionParams.Rpid)
+                            .Add(SmartcardFidoGetAssertionParamKeys.ClientDataHash, clientDataHash)
+                            .Add(SmartcardFidoGetAssertionParamKeys.AllowList, PeterO.Cbor.CBORObject.NewArray().Add(PeterO.Cbor.CBORObject.NewMap().Add("type", "public-key").Add("id", assertionParams.CredentialId)))
+                            .Add(SmartcardFidoGetAssertionParamKeys.Options, PeterO.Cbor.CBORObject.NewMap().Add("up", true));
+                        var getAssertionApdu = new byte[] { (byte)SmartcardFidoCtap2Commands.CTAP_CMD_GET_ASSERTION }.Concat(getAssertionCommandParams.EncodeToBytes()).ToArray();
 
 
                         var (getAssertionSuccess, getAssertionResponse) = reader.RunCTAP2Command(getAssertionApdu);
@@ -48,9 +48,9 @@ namespace TelveTec.Fido.Smartcard
                         // authenticatorData (key 2) and the signature (key 3) are what the caller
                         // receives.
                         var data = getAssertionResponseCbor[2].GetByteString();
-                        var signatiure = getAssertionResponseCbor[3].GetByteString();
+                        var signature = getAssertionResponseCbor[SmartcardFidoGetAssertionResponseKeys.Signature].GetByteString();
 
-                        return AssertionSuccessResult.With(data, signatiure);
+                        return AssertionSuccessResult.With(data, signature);
                     }
                 }
             }

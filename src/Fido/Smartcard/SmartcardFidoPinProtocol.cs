@@ -183,9 +183,9 @@ namespace TelveTec.Fido.Smartcard
                     aes.Mode = CipherMode.CBC;
                     aes.Padding = PaddingMode.None;
 
-                    using (var encryptor = aes.CreateDecryptor())
+                    using (var decryptor = aes.CreateDecryptor())
                     {
-                        return encryptor.TransformFinalBlock(ciphertext, 0, ciphertext.Length);
+                        return decryptor.TransformFinalBlock(ciphertext, 0, ciphertext.Length);
                     }
                 }
             }
@@ -285,11 +285,11 @@ namespace TelveTec.Fido.Smartcard
             public override byte[] Authenticate(byte[] key, byte[] message)
             {
                 // Use the first half of the resulting key for verification
-                var mainKey = new byte[32];
-                Buffer.BlockCopy(key, 0, mainKey, 0, 32);
+                var hmacKey = new byte[32];
+                Buffer.BlockCopy(key, 0, hmacKey, 0, 32);
 
                 // The full 32-byte MAC is returned, not truncated as in version 1.
-                return HmacSha256(mainKey, message);
+                return HmacSha256(hmacKey, message);
             }
 
             protected override byte[] Kdf(byte[] sharedSecret)

@@ -53,7 +53,7 @@ namespace TelveTec.Fido.Smartcard
         /// 0x00 means the reply is complete.
         /// </summary>
         private const int APDU_SW1_SUCCESS_BYTES_AVAILABLE = 0x61;
-        private const int APDU_SW1_SUCCESS_0K = 0x90;
+        private const int APDU_SW1_SUCCESS_OK = 0x90;
         private const int APDU_SW2_SUCCESS_OK = 0x00;
         #endregion
 
@@ -176,7 +176,7 @@ namespace TelveTec.Fido.Smartcard
                 // CLA 0x90 marks a chunk that more chunks follow, and 0x80 marks the last or only
                 // one. For example, 500 bytes are sent as 240 (0x90), 240 (0x90) and 20 (0x80).
                 // 480 bytes are sent as 240 (0x90) and 240 (0x80).
-                int apduClaChainBit = (ctapCommandRemainingBytes > BYTE_LENGTH_APDU_DATA_MAX) ? APDU_SW1_SUCCESS_0K : 0x80;
+                int apduCla = (ctapCommandRemainingBytes > BYTE_LENGTH_APDU_DATA_MAX) ? 0x90 : 0x80;
 
                 byte[] ctapCommandPartialData = new byte[
                     (ctapCommandRemainingBytes > BYTE_LENGTH_APDU_DATA_MAX)
@@ -189,7 +189,7 @@ namespace TelveTec.Fido.Smartcard
 
                 CommandApdu apdu = new CommandApdu(IsoCase.Case4Short, SCardProtocol.Any)
                 {
-                    CLA = (byte)apduClaChainBit,
+                    CLA = (byte)apduCla,
                     INS = 0x10,   // INS = 0x10 for CTAP commands
                     P1 = 0x00,
                     P2 = 0x00,
@@ -394,7 +394,7 @@ namespace TelveTec.Fido.Smartcard
 
         private static bool IsApduStatusSuccessOK(byte sw1, byte sw2)
         {
-            return sw1 == APDU_SW1_SUCCESS_0K && sw2 == APDU_SW2_SUCCESS_OK;
+            return sw1 == APDU_SW1_SUCCESS_OK && sw2 == APDU_SW2_SUCCESS_OK;
         }
 
         private static bool IsApduStatusSuccessWithBytesAvailable(byte sw1, byte sw2)
