@@ -35,7 +35,7 @@ namespace TelveTec
             // header Authorization: AlvoNex key="<apiKey>".
             return new HttpClient(new WinHttpHandler())
             {
-                Timeout = TimeSpan.FromMilliseconds(10000),
+                Timeout = TimeSpan.FromMilliseconds(HttpTimeoutMillis),
                 BaseAddress = new Uri("https://" + host + "/"),
                 DefaultRequestHeaders =
                 {

@@ -101,7 +101,7 @@ namespace TelveTec
                         IsRemote = isRemote,
                         RequestToken = createTransactionResponse.requestToken
                     },
-                    LogintcApplicationClient = alvoNexApplicationClient,
+                    AlvoNexApplicationClient = alvoNexApplicationClient,
                     CreateTransactionResponse = createTransactionResponse,
                     Username = username,
                     ShouldCreateRememberedDeviceSession = usageScenario == UsageScenario.Logon,

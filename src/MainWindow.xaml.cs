@@ -153,8 +153,8 @@ namespace TelveTec
         {
             if (msg == WinApi.WM_WTSSESSION_CHANGE)
             {
-                // Session-change code 4 ends the attempt as failed.
-                if (wParam.ToInt32() == 4)
+                // A remote disconnect ends the attempt as failed.
+                if (wParam.ToInt32() == WinApi.WTS_REMOTE_DISCONNECT)
                 {
                     FinishWithResult(false);
                 }

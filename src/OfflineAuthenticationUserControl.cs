@@ -45,19 +45,19 @@ namespace TelveTec
         private const int TimeStepMargin = 10;
 
         private readonly Params _params;
-        private WebBrowserHostUIHandler WebBrowserHostUIHandler;
+        private WebBrowserHostUIHandler webBrowserHostUIHandler;
         private Dictionary<string, string> qrPasscodesDictionary;
     
         public OfflineAuthenticationUserControl(Params @params)
         {
             _params = @params;
 
-            WebBrowserHostUIHandler = new WebBrowserHostUIHandler(webBrowser);
-            WebBrowserHostUIHandler.IsWebBrowserContextMenuEnabled = false;
-            WebBrowserHostUIHandler.Flags |= HostUIFlags.DPI_AWARE;
-            WebBrowserHostUIHandler.Flags |= HostUIFlags.ENABLE_INPLACE_NAVIGATION;
-            WebBrowserHostUIHandler.Flags |= HostUIFlags.DIALOG;
-            WebBrowserHostUIHandler.Flags |= HostUIFlags.USE_WINDOWLESS_SELECTCONTROL;
+            webBrowserHostUIHandler = new WebBrowserHostUIHandler(webBrowser);
+            webBrowserHostUIHandler.IsWebBrowserContextMenuEnabled = false;
+            webBrowserHostUIHandler.Flags |= HostUIFlags.DPI_AWARE;
+            webBrowserHostUIHandler.Flags |= HostUIFlags.ENABLE_INPLACE_NAVIGATION;
+            webBrowserHostUIHandler.Flags |= HostUIFlags.DIALOG;
+            webBrowserHostUIHandler.Flags |= HostUIFlags.USE_WINDOWLESS_SELECTCONTROL;
 
             webBrowser.AllowDrop = false;
             webBrowser.Visibility = System.Windows.Visibility.Visible;
@@ -446,7 +446,7 @@ namespace TelveTec
                 }
 
                 int correctResponses = 0;
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < PasscodeGridChallenge.NUM_CHALLENGE_COORDINATES; i++)
                 {
                     var cellValue = cellsMap[coordinates[i]];
                     var usersResponse = responses[i];
@@ -457,18 +457,18 @@ namespace TelveTec
                     correctResponses += isCorrectResponse;
                 }
 
-                return (correctResponses == 3);
+                return (correctResponses == PasscodeGridChallenge.NUM_CHALLENGE_COORDINATES);
             }
 
             public void SetLocale(string locale)
             {
                 var userData = UserDirectory.GetUserData(authenticationUserControl._params.Context.Sid);
                 // First throws if no neutral culture has this two-letter name.
-                var cul = CultureInfo.GetCultures(CultureTypes.NeutralCultures)
+                var culture = CultureInfo.GetCultures(CultureTypes.NeutralCultures)
                     .First(c => c.TwoLetterISOLanguageName.Equals(locale, StringComparison.InvariantCultureIgnoreCase));
 
                 // Stored as the two-letter name; UpdateDisplay reads it back as an IETF tag.
-                userData.Locale = cul.TwoLetterISOLanguageName;
+                userData.Locale = culture.TwoLetterISOLanguageName;
                 UserDirectory.SetData(authenticationUserControl._params.Context.Sid, userData);
 
                 // Update display
@@ -610,14 +610,14 @@ namespace TelveTec
             renderingVariables["ASSET_IMG_ICON_DANGER_B64"] =
                 System.Convert.ToBase64String(Properties.Resources.offlineIframeDanger_png);
             renderingVariables["ASSET_FONT_OPEN_SANS_NORMAL_B64"] = System.Convert.ToBase64String(Properties.Resources.OpenSansNormal);
-            var rs = Properties.Resources.ResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
+            var resourceSet = Properties.Resources.ResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
             // Every resource string whose key starts with I18N_OFFLINE_IFRAME is handed to the
             // template under the same key.
-            foreach (System.Collections.DictionaryEntry e in rs)
+            foreach (System.Collections.DictionaryEntry resource in resourceSet)
             {
-                if (e.Key.ToString().StartsWith("I18N_OFFLINE_IFRAME"))
+                if (resource.Key.ToString().StartsWith("I18N_OFFLINE_IFRAME"))
                 {
-                    renderingVariables[e.Key.ToString()] = e.Value.ToString();
+                    renderingVariables[resource.Key.ToString()] = resource.Value.ToString();
                 }
             }
             var offlineAuthenticationDaysRemaining = _params.OfflinePolicy?.GetOfflineAuthenticationDaysRemaining(now);

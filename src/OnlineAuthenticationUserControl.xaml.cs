@@ -128,9 +128,9 @@ namespace TelveTec
         /// Called by the page or the security-key window. A null token ends sign-in as failed
         /// without deleting the transaction.
         /// </summary>
-        private void Finalize(string ResponseToken)
+        private void Finalize(string responseToken)
         {
-            if (ResponseToken == null)
+            if (responseToken == null)
             {
                 @params.MainWindow.FinishWithResult(false);
                 return;
@@ -147,7 +147,7 @@ namespace TelveTec
 
                 AlvoNexApplicationClient.DeleteTransactionResponse deleteTransactionResponse = AuthenticationHelper.DeleteTransaction(
                                     @params.Context.Configuration,
-                                    @params.LogintcApplicationClient,
+                                    @params.AlvoNexApplicationClient,
                                     @params.CreateTransactionResponse,
                                     @params.Context.Sid,
                                     @params.Username,
@@ -296,7 +296,7 @@ namespace TelveTec
         {
             public MainWindow MainWindow { get; set; }
             public OnlineAuthenticationContext Context { get; set; }
-            public AlvoNexApplicationClient LogintcApplicationClient { get; set; }
+            public AlvoNexApplicationClient AlvoNexApplicationClient { get; set; }
             public AlvoNexApplicationClient.CreateTransactionResponse CreateTransactionResponse { get; set; }
             public string Username { get; set; }
             public bool ShouldCreateRememberedDeviceSession { get; set; }

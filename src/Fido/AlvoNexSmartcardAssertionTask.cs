@@ -78,19 +78,19 @@ namespace TelveTec.Fido
 
         protected override void HandleAssertionComplete(SmartcardFidoAssertion.AssertionResult result)
         {
-            if (result is SmartcardFidoAssertion.AssertionSuccessResult a)
+            if (result is SmartcardFidoAssertion.AssertionSuccessResult successResult)
             {
-                callbacks.OnAssertionComplete(FidoAssertionResult.CreateSuccessResult(a.Signature, a.AuthData));
+                callbacks.OnAssertionComplete(FidoAssertionResult.CreateSuccessResult(successResult.Signature, successResult.AuthData));
             }
-            else if (result is SmartcardFidoAssertion.AssertionErrorResult b)
+            else if (result is SmartcardFidoAssertion.AssertionErrorResult errorResult)
             {
                 // The raw status code from the card is cast directly to CtapStatus.
-                callbacks.OnAssertionComplete(new FidoAssertionResult(FidoAssertionResultStatus.ErrorFido, (CtapStatus)b.CtapStatusCode));
+                callbacks.OnAssertionComplete(new FidoAssertionResult(FidoAssertionResultStatus.ErrorFido, (CtapStatus)errorResult.CtapStatusCode));
             }
-            else if (result is SmartcardFidoAssertion.AssertionExceptionResult c)
+            else if (result is SmartcardFidoAssertion.AssertionExceptionResult exceptionResult)
             {
                 // Exceptions are logged and reported as a generic Error, not ErrorFido.
-                logger.Log(string.Format("Exception result yielded:\n{0}", c.Exception), SeverityLevel.Warning);
+                logger.Log(string.Format("Exception result yielded:\n{0}", exceptionResult.Exception), SeverityLevel.Warning);
                 callbacks.OnAssertionComplete(new FidoAssertionResult(FidoAssertionResultStatus.Error));
             }
             else

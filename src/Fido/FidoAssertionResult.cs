@@ -59,7 +59,7 @@ namespace TelveTec.Fido
         {
             return new FidoAssertionResult(FidoAssertionResultStatus.Success)
             {
-                RawAuthenticatorData = CBORObject.NewArray().Add(authData)[0].EncodeToBytes(),
+                RawAuthenticatorData = CBORObject.FromObject(authData).EncodeToBytes(),
                 AuthenticatorData = Base64URLEncoder.Encode(authData),
                 RawSignature = signature,
                 Signature = Base64URLEncoder.Encode(signature)

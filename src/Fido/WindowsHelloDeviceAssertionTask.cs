@@ -29,12 +29,12 @@ namespace TelveTec.Fido
                 try
                 {
                     using (FidoAssertion fidoAssertion = new FidoAssertion())
-                    using (FidoDevice winHellofidoDevice = new FidoDevice())
+                    using (FidoDevice windowsHelloDevice = new FidoDevice())
                     {
                         // The 60-second timeout matches the fallback in
                         // FidoAssertionTask.StartAlvoNexAssertion.
-                        winHellofidoDevice.SetTimeout(TimeSpan.FromSeconds(60));
-                        winHellofidoDevice.Open(@"windows://hello");
+                        windowsHelloDevice.SetTimeout(TimeSpan.FromSeconds(60));
+                        windowsHelloDevice.Open(@"windows://hello");
 
                         // Limits the assertion to the single challenge credential and requires
                         // user presence.
@@ -45,8 +45,8 @@ namespace TelveTec.Fido
 
                         // No PIN is passed. The call blocks until the user responds or the timeout
                         // expires.
-                        winHellofidoDevice.GetAssert(fidoAssertion, null);
-                        winHellofidoDevice.Close();
+                        windowsHelloDevice.GetAssert(fidoAssertion, null);
+                        windowsHelloDevice.Close();
 
                         // Exactly one statement is expected, because only one credential is
                         // allowed and CreateSuccessResult reads index 0.
