@@ -23,8 +23,7 @@ namespace TelveTec.Authentication
             // response instead of throwing.
             if (response.Length != PasscodeGridChallenge.NUM_CHALLENGE_COORDINATES * PasscodeGridGrid.CELL_STRING_SIZE)
             {
-                var listNull = Array.Empty<string>().ToList();
-                return new PasscodeGridChallengeResponse(listNull);
+                return new PasscodeGridChallengeResponse(new List<string>());
             }
             var list = new List<string>();
             // Cuts fixed three-character cells in order, e.g. "123456789" gives "123", "456",

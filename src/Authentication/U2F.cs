@@ -88,8 +88,7 @@ namespace TelveTec.Authentication
                             logger.Log("U2F 160", SeverityLevel.Information);
 
                             // No PIN is sent to the device.
-                            string pin = null;
-                            dev.GetAssert(assertion, pin);
+                            dev.GetAssert(assertion, null);
 
                             logger.Log(string.Format("U2F 170 Count: {0}", assertion.Count), SeverityLevel.Information);
 

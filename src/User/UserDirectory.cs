@@ -75,7 +75,7 @@ namespace TelveTec.User
          */
         public static UserData GetUserData(String sid)
         {
-            String offlineDataString = (String)Registry.GetValue(
+            String userDataString = (String)Registry.GetValue(
                             String.Format("{0}\\{1}", BaseRegistryPath, sid),
                             ValueNameData,
                             null
@@ -84,7 +84,7 @@ namespace TelveTec.User
             // The first read for a SID builds defaults and saves them at once, so the random salts
             // are generated only once and stay stable on later reads. Without the save, every call
             // would return new salts.
-            if (offlineDataString == null)
+            if (userDataString == null)
             {
                 UserData userData = new UserData
                 {
@@ -102,12 +102,12 @@ namespace TelveTec.User
                 return userData;
             }
 
-            byte[] offlineDataBytes = ProtectedData.Unprotect(
-                Convert.FromBase64String(offlineDataString), null, DataProtectionScope.LocalMachine
+            byte[] userDataBytes = ProtectedData.Unprotect(
+                Convert.FromBase64String(userDataString), null, DataProtectionScope.LocalMachine
             );
 
             return JsonConvert.DeserializeObject<UserData>(
-                Encoding.UTF8.GetString(offlineDataBytes)
+                Encoding.UTF8.GetString(userDataBytes)
             );
         }
 
