@@ -44,7 +44,6 @@ namespace TelveTec.Fido.Smartcard
                         }
 
                         var getAssertionResponseCbor = PeterO.Cbor.CBORObject.DecodeFromBytes(getAssertionResponse);
-                        var handle = getAssertionResponseCbor[1]?.ToJSONString();
                         // authenticatorData (key 2) and the signature (key 3) are what the caller
                         // receives.
                         var data = getAssertionResponseCbor[2].GetByteString();
